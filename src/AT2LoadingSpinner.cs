@@ -45,6 +45,8 @@ namespace NortaRio
             Canvas.SetLeft(m_inner, (size - innerSize) * 0.5);
 
             m_outer.Height = m_outer.Width = size;
+            // The lines of an earlier draw are removed, so each start shows one set of twelve.
+            m_inner.Children.Clear();
             for (int i = 0; i < 12; i++)
             {
                 var line = new Line()
@@ -73,7 +75,7 @@ namespace NortaRio
         }
         public void Start()
         {
-            // Each call adds twelve more lines to the inner canvas without clearing the old ones.
+            // Each call redraws the twelve lines for the target's current height.
             draw();
 
             m_target.IsEnabled = false;

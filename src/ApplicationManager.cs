@@ -468,6 +468,10 @@ namespace NortaRio
                     splashScreen.Close();
                     ShowLocalMessages();
                     Utils.Critical("UpdateDataAsync failed; Data folder and cache empty; No data to display;");
+                    lock (m_instance)
+                    {
+                        m_.showMutex = false;
+                    }
                     return false;
                 }
             }
@@ -753,6 +757,10 @@ namespace NortaRio
 
         public static async Task<bool> UpdateCustomMessages() {
             JArray ja = await m_.wc.GetMessageAsync();
+            if (ja == null)
+            {
+                return false;
+            }
             Messages.MessageData md = null;
             foreach (JToken t in ja)
             {
@@ -760,7 +768,7 @@ namespace NortaRio
                 try
                 {
                     string tmp = msg.ContainsKey("type") ? msg["type"].Value<string>() : null;
-                    Messages.MessageData.MessageType L_type = tmp == null ? Messages.MessageData.MessageType.Unknown
+                    Messages.MessageData.MessageType L_type = tmp == null ? Messages.MessageData.MessageType.Invalid
                         : (Messages.MessageData.MessageType)Enum.Parse(typeof(Messages.MessageData.MessageType), tmp, true);
                     tmp = msg.ContainsKey("hidable_reset") ? msg["hidable_reset"].Value<string>() : null;
                     Messages.MessageData.HidableRestType L_hrs = tmp == null ? Messages.MessageData.HidableRestType.Never
@@ -787,7 +795,7 @@ namespace NortaRio
                     md = null;
                     Utils.Error("unable to read messages: " + e.ToString());
                 }
-                if (md != null && md.Type != Messages.MessageData.MessageType.Unknown)
+                if (md != null && md.Type != Messages.MessageData.MessageType.Invalid)
                 {
                     if (Application.Current != null)
                     {

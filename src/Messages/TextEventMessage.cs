@@ -36,7 +36,7 @@ namespace NortaRio.Messages
         /// <summary>
         /// Collapsed unless LinkText has at least one character.
         /// </summary>
-        private Visibility LinkVisibility
+        public Visibility LinkVisibility
         {
             get
             {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NortaRio
+{
+    public class App : Application
+    {
+    }
+}

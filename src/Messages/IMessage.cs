@@ -1,0 +1,11 @@
+namespace NortaRio.Messages
+{
+    /// <summary>
+    /// A banner of the message hub.
+    /// </summary>
+    public interface IMessage
+    {
+        string Id { get; }
+        int Position { get; }
+    }
+}
