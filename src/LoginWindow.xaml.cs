@@ -57,6 +57,10 @@ namespace NortaRio
             {
                 this.ShowAccount();
                 await ApplicationManager.UpdateDataAsync(false, MainWindow.IsReady, false, true);
+                if (MainWindow.IsReady)
+                {
+                    MainWindow.sharedInstance.RaiseAllPropertysChanged();
+                }
             }
         }
 

@@ -148,9 +148,13 @@ namespace NortaRio
         {
             ICollectionView view = CollectionViewSource.GetDefaultView(this.Assets);
             view.SortDescriptions.Clear();
-            foreach (SortDescription description in ((SortOption<Asset>)this.cbSort.SelectedItem).SortDescriptions)
+            // The box selects its first option while the window is built, before the options are there.
+            if (this.cbSort.SelectedItem is SortOption<Asset> option)
             {
-                view.SortDescriptions.Add(description);
+                foreach (SortDescription description in option.SortDescriptions)
+                {
+                    view.SortDescriptions.Add(description);
+                }
             }
         }
 
@@ -232,7 +236,6 @@ namespace NortaRio
         private void btnSettings_Click(object sender, RoutedEventArgs e)
         {
             new LoginWindow(SettingsTabs.Unspecified).ShowDialog();
-            this.RaiseAllPropertysChanged();
         }
 
         #endregion

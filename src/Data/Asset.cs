@@ -113,6 +113,6 @@ namespace NortaRio.Data
         /// Static, so changing it changes the prices of every asset at once; null means euro.
         /// </summary>
         public static String Currency { get; set; } = null;
-        public static List<float[]> Discount { get; set; }
+        public static List<float[]> Discount { get; set; } = new List<float[]>();
     }
 }
