@@ -610,7 +610,7 @@ namespace NortaRio
                     DateTime dateTime = DateTime.Now;
                     if (expDate.Length > 0)
                     {
-                        dateTime = DateTime.Parse(expDate, null, System.Globalization.DateTimeStyles.RoundtripKind);
+                        dateTime = DateTime.Parse(expDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
                     }
                     m_.msgVersionExpiring = new Messages.TextEventMessage()
                     {

@@ -5,7 +5,5 @@ namespace NortaRio.Messages
     /// </summary>
     public interface IMessage
     {
-        string Id { get; }
-        int Position { get; }
     }
 }
