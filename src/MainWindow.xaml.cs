@@ -30,6 +30,11 @@ namespace NortaRio
         public ObservableCollection<Asset> Assets => ApplicationManager.Assets;
 
         /// <summary>
+        /// The gallery's view of Assets: sorted and filtered here.
+        /// </summary>
+        private ICollectionView AssetsView => CollectionViewSource.GetDefaultView(this.Assets);
+
+        /// <summary>
         /// The banners of the message hub, in Position order.
         /// </summary>
         public ObservableCollection<Message> Messages { get; } = new ObservableCollection<Message>();
@@ -56,7 +61,7 @@ namespace NortaRio
             this.AddSortOption(Languages.Strings.SortPopularity, "Popularity", ListSortDirection.Descending);
             this.AddSortOption(Languages.Strings.SortPurchaseDate, "PurchaseTime", ListSortDirection.Descending);
             this.ResetFilters();
-            CollectionViewSource.GetDefaultView(this.Assets).Filter = this.IsShown;
+            this.AssetsView.Filter = this.IsShown;
             this.DataContext = this;
             this.Closing += (s, e) => ApplicationManager.Handle_MainWindow_Closing(this, s, e);
         }
@@ -80,7 +85,7 @@ namespace NortaRio
                 .Select(id => this.Assets.FirstOrDefault(a => a.Id == id))
                 .Where(a => a != null && !a.IsOwned));
             this.RaisePropertyChanged(nameof(this.Cart));
-            CollectionViewSource.GetDefaultView(this.Assets).Refresh();
+            this.AssetsView.Refresh();
         }
 
         public void RaiseAllPropertysChanged()
@@ -133,7 +138,7 @@ namespace NortaRio
         /// </summary>
         private void DownloadCompleted()
         {
-            this.Dispatcher.InvokeAsync(() => CollectionViewSource.GetDefaultView(this.Assets).Refresh());
+            this.Dispatcher.InvokeAsync(() => this.AssetsView.Refresh());
         }
 
         #region Actions
@@ -146,27 +151,26 @@ namespace NortaRio
 
         private void cbSort_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ICollectionView view = CollectionViewSource.GetDefaultView(this.Assets);
-            view.SortDescriptions.Clear();
+            this.AssetsView.SortDescriptions.Clear();
             // The box selects its first option while the window is built, before the options are there.
             if (this.cbSort.SelectedItem is SortOption<Asset> option)
             {
                 foreach (SortDescription description in option.SortDescriptions)
                 {
-                    view.SortDescriptions.Add(description);
+                    this.AssetsView.SortDescriptions.Add(description);
                 }
             }
         }
 
         private void Filter_Click(object sender, RoutedEventArgs e)
         {
-            CollectionViewSource.GetDefaultView(this.Assets).Refresh();
+            this.AssetsView.Refresh();
         }
 
         private void btnFilterReset_Click(object sender, RoutedEventArgs e)
         {
             this.ResetFilters();
-            CollectionViewSource.GetDefaultView(this.Assets).Refresh();
+            this.AssetsView.Refresh();
         }
 
         private void gallery_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -15,8 +15,10 @@ using NortaRio.Data;
 /// </summary>
 public static class Utils
 {
+    private static string LocalApplicationData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+
     // Kept outside DefaultPath, so that the folder the user picked is found again after a restart.
-    private static string CustomPluginPathFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelvoNex.path");
+    private static string CustomPluginPathFile => Path.Combine(LocalApplicationData, "TelvoNex.path");
 
     public static string CustomPluginPath
     {
@@ -40,7 +42,7 @@ public static class Utils
     }
 
     // The path properties are read while Settings is built, so none of them may log.
-    public static string DefaultPath => CustomPluginPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelvoNex");
+    public static string DefaultPath => CustomPluginPath ?? Path.Combine(LocalApplicationData, "TelvoNex");
 
     public static string DefaultDataPath => Path.Combine(DefaultPath, "data");
 

@@ -426,7 +426,7 @@ namespace ShopServer
             }
             JObject product = Product(long.Parse(name));
             JObject user = SessionUser(request);
-            if (product == null || !(IsFree(product) || (user != null && Owns(user, product))))
+            if (product == null || !(user == null ? IsFree(product) : Owns(user, product)))
             {
                 return Error("rest_forbidden", "You don't own this product.", 403);
             }
