@@ -58,8 +58,8 @@ namespace NortaRio
         }
 
         /// <summary>
-        /// Downloads an owned asset into its folder, unpacks it and, with autoImport, merges it into
-        /// the scene. Returns null for an asset that can't be downloaded.
+        /// Downloads an owned asset into its folder (a bundle's assets into theirs), unpacks it and,
+        /// with autoImport, merges it into the scene. Returns null for an asset that can't be downloaded.
         /// </summary>
         public Task<bool> DownloadAsset(Asset asset, bool autoImport, Action onCompleted)
         {
@@ -119,16 +119,15 @@ namespace NortaRio
             {
                 try
                 {
-                    // The new file takes the place of the asset's older one and what was unpacked from it.
-                    if (Directory.Exists(folder))
+                    Store(download, file);
+                    if (asset.BundleIds != null)
                     {
-                        Directory.Delete(folder, true);
-                    }
-                    Directory.CreateDirectory(folder);
-                    File.Move(download, file);
-                    if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
-                    {
-                        ZipFile.ExtractToDirectory(file, folder);
+                        // A bundle's archive holds the file of each asset that it holds, as
+                        // UpdateBundles names it; each goes into that asset's own folder.
+                        foreach (Asset held in m_wc.Assets.Where(a => asset.BundleIds.Contains(a.ParentId)).ToList())
+                        {
+                            Store(Path.Combine(folder, Utils.GuessFilename(held)), Utils.AssetFilePath(held, Utils.GuessFilename(held)));
+                        }
                     }
                     await m_wc.IncrementDownloadCounter(asset);
                     asset.IsLocal = true;
@@ -151,6 +150,25 @@ namespace NortaRio
                 }
             }
             return ok;
+        }
+
+        /// <summary>
+        /// Moves a downloaded file into its asset's folder and unpacks it there. It takes the place
+        /// of the asset's older file and what was unpacked from it.
+        /// </summary>
+        private static void Store(string download, string file)
+        {
+            string folder = Path.GetDirectoryName(file);
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            Directory.CreateDirectory(folder);
+            File.Move(download, file);
+            if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                ZipFile.ExtractToDirectory(file, folder);
+            }
         }
 
         /// <summary>

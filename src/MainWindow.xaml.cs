@@ -134,11 +134,23 @@ namespace NortaRio
         }
 
         /// <summary>
-        /// Runs on the download's thread: the gallery is refreshed on the window's.
+        /// Runs on the download's thread: on the window's, the library's state is read again from
+        /// disk once no download is running (a bundle brings the assets that it holds), else the
+        /// gallery is refreshed.
         /// </summary>
         private void DownloadCompleted()
         {
-            this.Dispatcher.InvokeAsync(() => this.AssetsView.Refresh());
+            this.Dispatcher.InvokeAsync(() =>
+            {
+                if (ApplicationManager.MaxSceneDownloader.DownloadingCount == 0)
+                {
+                    ApplicationManager.UpdateAssets();
+                }
+                else
+                {
+                    this.AssetsView.Refresh();
+                }
+            });
         }
 
         #region Actions

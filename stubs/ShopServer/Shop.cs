@@ -430,6 +430,14 @@ namespace ShopServer
             {
                 return Error("rest_forbidden", "You don't own this product.", 403);
             }
+            return Zip(product);
+        }
+
+        /// <summary>
+        /// A bundle's zip also holds the file of each variation of the products that it lists.
+        /// </summary>
+        private byte[] Zip(JObject product)
+        {
             using (MemoryStream zip = new MemoryStream())
             {
                 using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create))
@@ -437,6 +445,15 @@ namespace ShopServer
                     using (StreamWriter scene = new StreamWriter(archive.CreateEntry(product["name"] + ".max").Open()))
                     {
                         scene.Write("3ds Max scene of " + product["title"] + " (shop stand-in)");
+                    }
+                    long[] bundle = product["bundle"]?.Values<long>().ToArray() ?? new long[0];
+                    foreach (JObject held in m_data["products"].Cast<JObject>().Where(p => bundle.Contains((long)p["parent"])))
+                    {
+                        byte[] file = Zip(held);
+                        using (Stream entry = archive.CreateEntry(held["name"] + ".zip").Open())
+                        {
+                            entry.Write(file, 0, file.Length);
+                        }
                     }
                 }
                 return zip.ToArray();
