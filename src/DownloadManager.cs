@@ -126,7 +126,8 @@ namespace NortaRio
                         // UpdateBundles names it; each goes into that asset's own folder.
                         foreach (Asset held in m_wc.Assets.Where(a => asset.BundleIds.Contains(a.ParentId)).ToList())
                         {
-                            Store(Path.Combine(folder, Utils.GuessFilename(held)), Utils.AssetFilePath(held, Utils.GuessFilename(held)));
+                            string name = Utils.GuessFilename(held);
+                            Store(Path.Combine(folder, name), Utils.AssetFilePath(held, name));
                         }
                     }
                     await m_wc.IncrementDownloadCounter(asset);
