@@ -75,6 +75,10 @@ namespace NortaRio
         }
         public void Start()
         {
+            // A stop still pending from StopLater is cancelled, so it can't stop this start.
+            m_timer?.Dispose();
+            m_timer = null;
+
             // Each call redraws the twelve lines for the target's current height.
             draw();
 

@@ -386,115 +386,119 @@ namespace NortaRio
                 return false;
             }
 
-            SplashScreenWindow splashScreen = new SplashScreenWindow();
-            UpdateWindow updateWindow = new UpdateWindow();
-
-            await GetAppInfoAsync();
-
-            if (Utils.IsScrappedVersion())
+            // The flag is cleared however Show ends, so a failed start doesn't keep the window from
+            // opening later.
+            try
             {
+                SplashScreenWindow splashScreen = new SplashScreenWindow();
+                UpdateWindow updateWindow = new UpdateWindow();
 
-                if (Application.Current == null)
+                await GetAppInfoAsync();
+
+                if (Utils.IsScrappedVersion())
                 {
-                    updateWindow.Show();
-                }
-                else
-                {
-                    Application.Current.Dispatcher.Invoke(() =>
+
+                    if (Application.Current == null)
                     {
                         updateWindow.Show();
-                    });
-                }
-            }
-            else if (Settings.GetBool("anonymous") == true || !NeedLogin())
-            {
-                if (Application.Current == null)
-                {
-                    splashScreen.Show();
-                }
-                else
-                {
-                    Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        splashScreen.Show();
-                    });
-                }
-
-                if (await UpdateDataAsync(false, false, false, true))
-                {
-                    if (NeedLogin())
-                    {
-                        if (Application.Current == null)
-                        {
-                            splashScreen.Close();
-                            new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
-                        }
-                        else
-                        {
-                            Application.Current.Dispatcher.Invoke(() =>
-                            {
-                                splashScreen.Close();
-                                new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
-                            });
-                        }
                     }
                     else
                     {
-                        if (Application.Current == null)
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
-                            MainWindow.sharedInstance.reloadCart();
-                            MainWindow.sharedInstance.Show();
-                            splashScreen.Close();
-                            await UpdateCustomMessages();
-                            ShowLocalMessages();
+                            updateWindow.Show();
+                        });
+                    }
+                }
+                else if (Settings.GetBool("anonymous") == true || !NeedLogin())
+                {
+                    if (Application.Current == null)
+                    {
+                        splashScreen.Show();
+                    }
+                    else
+                    {
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            splashScreen.Show();
+                        });
+                    }
+
+                    if (await UpdateDataAsync(false, false, false, true))
+                    {
+                        if (NeedLogin())
+                        {
+                            if (Application.Current == null)
+                            {
+                                splashScreen.Close();
+                                new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
+                            }
+                            else
+                            {
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    splashScreen.Close();
+                                    new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
+                                });
+                            }
                         }
                         else
                         {
-                            Application.Current.Dispatcher.Invoke(() =>
+                            if (Application.Current == null)
                             {
                                 MainWindow.sharedInstance.reloadCart();
                                 MainWindow.sharedInstance.Show();
                                 splashScreen.Close();
+                                await UpdateCustomMessages();
                                 ShowLocalMessages();
-                            });
+                            }
+                            else
+                            {
+                                Application.Current.Dispatcher.Invoke(() =>
+                                {
+                                    MainWindow.sharedInstance.reloadCart();
+                                    MainWindow.sharedInstance.Show();
+                                    splashScreen.Close();
+                                    ShowLocalMessages();
+                                });
 
-                            await UpdateCustomMessages();
+                                await UpdateCustomMessages();
+                            }
                         }
                     }
-                }
-                else
-                {
-                    MainWindow.sharedInstance.Show();
-                    splashScreen.Close();
-                    ShowLocalMessages();
-                    Utils.Critical("UpdateDataAsync failed; Data folder and cache empty; No data to display;");
-                    lock (m_instance)
+                    else
                     {
-                        m_.showMutex = false;
+                        MainWindow.sharedInstance.Show();
+                        splashScreen.Close();
+                        ShowLocalMessages();
+                        Utils.Critical("UpdateDataAsync failed; Data folder and cache empty; No data to display;");
+                        return false;
                     }
-                    return false;
-                }
-            }
-            else
-            {
-                if (Application.Current == null)
-                {
-                    new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
                 }
                 else
                 {
-                    Application.Current.Dispatcher.Invoke(() =>
+                    if (Application.Current == null)
                     {
                         new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
-                    });
+                    }
+                    else
+                    {
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            new LoginWindow(SettingsTabs.Unspecified) { AllowSkipLogin = true }.Show();
+                        });
+                    }
+                }
+
+                return true;
+            }
+            finally
+            {
+                lock (m_instance)
+                {
+                    m_.showMutex = false;
                 }
             }
-
-            lock (m_instance)
-            {
-                m_.showMutex = false;
-            }
-            return true;
         }
 
         public static async Task<bool> IncrementDownloadCounter(Asset asset)
@@ -687,7 +691,8 @@ namespace NortaRio
                                         }
                                     }
                                 }
-                                else if (url.Contains("#open"))
+                                else if (url.Contains("#open")
+                                    && (ev.Uri.Scheme == Uri.UriSchemeHttp || ev.Uri.Scheme == Uri.UriSchemeHttps))
                                 {
                                     url = url.Substring(0, url.LastIndexOf("#open"));
                                     System.Diagnostics.Process.Start(url);
@@ -739,7 +744,8 @@ namespace NortaRio
                                 }
                             };
                         }
-                        if (md.Url != null)
+                        if (md.Url != null && Uri.TryCreate(md.Url, UriKind.Absolute, out Uri link)
+                            && (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
                         {
                             msg.LinkClicked += (s, e) =>
                             {

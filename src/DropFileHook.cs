@@ -64,10 +64,13 @@ namespace NortaRio
                     var e = new MessageEventArgs(message, files);
                     // Throws if no handler is subscribed, so subscribe before any drop can arrive.
                     MessageReceived(this, e);
-                    // DragFinish releases the drop handle only when a handler claims the drop;
-                    // otherwise the message still goes on to the base window procedure.
+                    // DragFinish releases the drop handle only when a handler claims the drop, and the
+                    // message ends here; otherwise it still goes on to the base window procedure.
                     if (e.Handled)
+                    {
                         DragFinish(hDrop);
+                        return;
+                    }
                     break;
             }
             base.WndProc(ref message);

@@ -763,12 +763,12 @@ namespace NortaRio
 					this.Tags.Add(t.Id, t);
 				}
 			}
-			foreach (KeyValuePair<long, Catag> keyValuePair2 in this.Categories)
+			foreach (KeyValuePair<long, Catag> keyValuePair2 in this.Tags)
 			{
 				bool flag4 = keyValuePair2.Value.ParentId != 0L;
 				if (flag4)
 				{
-					keyValuePair2.Value.Parent = this.Categories[keyValuePair2.Value.ParentId];
+					keyValuePair2.Value.Parent = this.Tags[keyValuePair2.Value.ParentId];
 				}
 			}
 		}
@@ -1016,23 +1016,27 @@ namespace NortaRio
 						for (int i = 0; i < bundleIds.Length; i++)
 						{
 							long productId = bundleIds[i];
-							// The match is on ParentId, not Id, so a bundle lists parent products.
-							Asset a = this.Assets.SingleOrDefault((Asset x) => x.ParentId == productId);
-							bool flag3 = a != null;
+							// The match is on ParentId, not Id, so a bundle lists parent products, and it holds each
+							// of their variations.
+							Asset[] held = this.Assets.Where((Asset x) => x.ParentId == productId).ToArray();
+							bool flag3 = held.Length > 0;
 							if (flag3)
 							{
-								bool flag4 = !a.IsOwned;
-								if (flag4)
+								foreach (Asset a in held)
 								{
-									a.IsBundleChild = true;
-									a.IsOwned = true;
-									a.Filename = Utils.GuessFilename(a);
-								}
-								a.IsLocal = Utils.AssetIsLocal(a);
-								bool flag5 = anonymous && !a.IsLocal;
-								if (flag5)
-								{
-									a.IsOwned = false;
+									bool flag4 = !a.IsOwned;
+									if (flag4)
+									{
+										a.IsBundleChild = true;
+										a.IsOwned = true;
+										a.Filename = Utils.GuessFilename(a);
+									}
+									a.IsLocal = Utils.AssetIsLocal(a);
+									bool flag5 = anonymous && !a.IsLocal;
+									if (flag5)
+									{
+										a.IsOwned = false;
+									}
 								}
 							}
 							else

@@ -31,17 +31,16 @@ namespace NortaRio.Converters
         };
 
         /// <summary>
-        /// Adds the numeric parameter to the value, parsing both with the invariant culture. If
-        /// either fails to parse, the value is returned unchanged, so "3,5" parses as 35 rather
-        /// than 3.5.
+        /// Adds the numeric parameter to the value, writing and parsing both with the invariant
+        /// culture. If either fails to parse, the value is returned unchanged.
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             double a = 0;
             double b = 0;
             
-            // A null value or parameter throws here, because ToString is called before parsing.
-            if(double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out a)
+            // A null parameter throws here, because ToString is called before parsing.
+            if(double.TryParse(System.Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out a)
                 && double.TryParse(parameter.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out b))
             {
                 return a + b;
@@ -58,7 +57,7 @@ namespace NortaRio.Converters
             double a = 0;
             double b = 0;
 
-            if (double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out a)
+            if (double.TryParse(System.Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out a)
                 && double.TryParse(parameter.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out b))
             {
                 return a - b;
@@ -88,9 +87,8 @@ namespace NortaRio.Converters
 
             string cmd_name = "";
 
-            // The block is entered when either argument is non-null, so a null value with a
-            // non-null parameter still reaches items.Cast and throws.
-            if(value != null || parameter != null)
+            // A null value or parameter leaves every command disabled.
+            if(value != null && parameter != null)
             {
                 var items = value as IList;
 
@@ -183,7 +181,7 @@ namespace NortaRio.Converters
         {
             if (parameter != null && !string.IsNullOrWhiteSpace(parameter.ToString()) && parameter.ToString().Equals("visible_if_on_sale"))
             {
-                IEnumerable<Asset> assets = value as IEnumerable<Asset>;
+                IEnumerable<Asset> assets = value as IEnumerable<Asset> ?? Enumerable.Empty<Asset>();
                 float sumP = assets.Sum(i => i.PriceRegular);
                 float sumS = calcQuantityDiscountAndSalePrice(assets);
 

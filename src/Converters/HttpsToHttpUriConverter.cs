@@ -20,9 +20,8 @@ namespace NortaRio.Converters
                     stringUri = value as string;
                 }
 
-                // Replaces every "https" in the text, including any in the path or query, not only
-                // the scheme. Any other value type gives an empty string and throws.
-                return new Uri(stringUri.Replace("https", "http")); ;
+                // Only the scheme is replaced. Any other value type gives an empty string and throws.
+                return new Uri(stringUri.StartsWith("https") ? "http" + stringUri.Substring(5) : stringUri); ;
             }
 
             return Binding.DoNothing;

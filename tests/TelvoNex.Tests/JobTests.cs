@@ -81,13 +81,14 @@ namespace TelvoNex.Tests
             Assert.True(Find(wc, 1301).IsBundle);
             Assert.Equal(new[] { false, false, false, true }, new long[] { 1102, 1201, 1301, 1601 }.Select(id => Find(wc, id).allowQuantityDiscount));
 
-            // The parents that a bundle holds are owned, and on disk in their own folders, once the
-            // bundle is downloaded.
+            // The parents that a bundle holds, with each of their variations, are owned, and on disk in
+            // their own folders, once the bundle is downloaded.
             Assert.False(Find(wc, 1201).IsOwned);
             Assert.True(await Downloads.DownloadAsset(Find(wc, 1301), false, null));
             wc.UpdateAssets();
             Assert.True(Find(wc, 1201).IsOwned);
             Assert.True(Find(wc, 1201).IsBundleChild);
+            Assert.True(Find(wc, 1102).IsBundleChild);
             Assert.True(Find(wc, 1201).IsLocal);
             Assert.True(Find(wc, 1401).IsLocal);
             Assert.True(File.Exists(Utils.AssetFilePath(Find(wc, 1201), "sitting-woman-max.max")));
