@@ -78,7 +78,8 @@ public static class Utils
     {
         try
         {
-            // The file name is cut at either separator, since callers pass Windows paths too.
+            // The file name is cut at either separator, since a Windows build records caller paths
+            // with backslashes.
             string where = file.Split('\\', '/').Last() + ":" + line + " " + method;
             File.AppendAllText(Settings.GetString("log_path", DefaultLogPath),
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + level + " " + where + " " + message + Environment.NewLine);

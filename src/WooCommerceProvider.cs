@@ -184,7 +184,7 @@ namespace NortaRio
 				num,
 				"]",
 				text
-			}), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "LogWordpressError", 177);
+			}));
 		}
 
 		/// <summary>
@@ -221,7 +221,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				Utils.Error(ex.Message, "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "HttpGet", 210);
+				Utils.Error(ex.Message);
 			}
 			return ret;
 		}
@@ -237,7 +237,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				Utils.Error(ex.Message, "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "HttpPost", 228);
+				Utils.Error(ex.Message);
 			}
 			return ret;
 		}
@@ -284,7 +284,7 @@ namespace NortaRio
 				if (flag4)
 				{
 					ret = await this.GetUserInfoAsync();
-					Utils.Debug("AccessToken received", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "LoginAsync", 275);
+					Utils.Debug("AccessToken received");
 				}
 				result2 = ret;
 			}
@@ -309,7 +309,7 @@ namespace NortaRio
 		private async Task<bool> GetLibraryAsync()
 		{
 			bool ret = false;
-			Utils.Debug("begin GetLibraryAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetLibraryAsync", 296);
+			Utils.Debug("begin GetLibraryAsync");
 			bool flag = Settings.GetBool("anonymous", false);
 			if (!flag)
 			{
@@ -327,7 +327,7 @@ namespace NortaRio
 						// The file just written is read back, so memory matches the cache on disk.
 						this.m_globalLibrary = JArray.Parse(File.ReadAllText(this.LibraryPath));
 						ret = true;
-						Utils.Debug("end GetLibraryAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetLibraryAsync", 307);
+						Utils.Debug("end GetLibraryAsync");
 					}
 					else
 					{
@@ -345,7 +345,7 @@ namespace NortaRio
 		private async Task<bool> GetUserLibraryAsync()
 		{
 			bool ret = false;
-			Utils.Debug("begin GetUserLibraryAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetUserLibraryAsync", 326);
+			Utils.Debug("begin GetUserLibraryAsync");
 			// The login result is ignored here, and the request is sent with whatever token is
 			// present.
 			await this.LoginAsync(false);
@@ -358,7 +358,7 @@ namespace NortaRio
 				{
 					this.m_userLibrary = JArray.Parse(File.ReadAllText(this.UserLibraryPath));
 					ret = true;
-					Utils.Debug("end GetUserLibraryAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetUserLibraryAsync", 339);
+					Utils.Debug("end GetUserLibraryAsync");
 				}
 				else
 				{
@@ -375,7 +375,7 @@ namespace NortaRio
 		private async Task<bool> GetCatagsAsync()
 		{
 			bool ret = false;
-			Utils.Debug("begin GetCatagsAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetCatagsAsync", 358);
+			Utils.Debug("begin GetCatagsAsync");
 			bool flag = Settings.GetBool("anonymous", false);
 			if (!flag)
 			{
@@ -392,7 +392,7 @@ namespace NortaRio
 					{
 						this.m_catags = JObject.Parse(File.ReadAllText(this.CatagsPath));
 						ret = true;
-						Utils.Debug("end GetCatagsAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetCatagsAsync", 370);
+						Utils.Debug("end GetCatagsAsync");
 					}
 					else
 					{
@@ -410,7 +410,7 @@ namespace NortaRio
 		private async Task<bool> GetUserInfoAsync()
 		{
 			bool ret = true;
-			Utils.Debug("begin GetUserInfoAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetUserInfoAsync", 392);
+			Utils.Debug("begin GetUserInfoAsync");
 			JObject userInfo = await this.HttpGet("user_info", new Params(this.m_accessToken), null);
 			try
 			{
@@ -428,7 +428,7 @@ namespace NortaRio
 				ret = false;
 				this.LogWordpressError("user_info", userInfo, ex);
 			}
-			Utils.Debug("end GetUserInfoAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetUserInfoAsync", 410);
+			Utils.Debug("end GetUserInfoAsync");
 			return ret;
 		}
 
@@ -538,7 +538,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				Utils.Error("unable to parse library item: " + ex.Message + " object: " + product.ToString(), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetImageUrlList", 496);
+				Utils.Error("unable to parse library item: " + ex.Message + " object: " + product.ToString());
 			}
 			return ret;
 		}
@@ -573,7 +573,7 @@ namespace NortaRio
 			catch (Exception ex)
 			{
 				ret = null;
-				Utils.Error("unable to find videolink; item: " + ex.Message + " object: " + product.ToString(), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetVideoUrl", 528);
+				Utils.Error("unable to find videolink; item: " + ex.Message + " object: " + product.ToString());
 			}
 			bool flag5 = ret == null || ret.Count<char>() <= 0;
 			string result;
@@ -620,7 +620,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				Utils.Error("unable to parse library item: " + ex.Message + " object: " + product.ToString(), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetCategoryList", 569);
+				Utils.Error("unable to parse library item: " + ex.Message + " object: " + product.ToString());
 			}
 			return ret;
 		}
@@ -657,7 +657,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				Utils.Error("unable to parse library item: " + ex.Message + " object: " + product.ToString(), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetTagList", 610);
+				Utils.Error("unable to parse library item: " + ex.Message + " object: " + product.ToString());
 			}
 			return ret;
 		}
@@ -778,7 +778,7 @@ namespace NortaRio
 			bool flag = this.m_globalLibrary == null || this.m_catags == null;
 			if (flag)
 			{
-				Utils.Debug("unable to update asset-data.", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "UpdateAssets", 722);
+				Utils.Debug("unable to update asset-data.");
 			}
 			else
 			{
@@ -872,7 +872,7 @@ namespace NortaRio
 									}
 									catch (Exception)
 									{
-										Utils.Debug("unable to parse user_library item", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "UpdateAssets", 796);
+										Utils.Debug("unable to parse user_library item");
 									}
 								}
 							}
@@ -993,7 +993,7 @@ namespace NortaRio
 							ex.Message,
 							" object: ",
 							p.ToString()
-						}), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "UpdateAssets", 906);
+						}));
 					}
 				}
 				this.UpdateBundles(tmpBundleAssets);
@@ -1041,7 +1041,7 @@ namespace NortaRio
 							}
 							else
 							{
-								Utils.Warning("The bundle contains unknown products. " + bundle.Filename, "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "UpdateBundles", 945);
+								Utils.Warning("The bundle contains unknown products. " + bundle.Filename);
 							}
 						}
 					}
@@ -1117,7 +1117,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				Utils.Warning("unable to parse discount tiers. " + ex.ToString(), "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "UpdateCurrencyAndDiscount", 1019);
+				Utils.Warning("unable to parse discount tiers. " + ex.ToString());
 			}
 		}
 
@@ -1316,7 +1316,7 @@ namespace NortaRio
 					flag2 = !session2["login"].Value<bool>();
 					if (flag2)
 					{
-						Utils.Error("unable to start wordpress session.", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "StartSession", 1186);
+						Utils.Error("unable to start wordpress session.");
 						client = null;
 					}
 				}
@@ -1383,7 +1383,7 @@ namespace NortaRio
 		public async Task<bool> GetAppInfoAsync()
 		{
 			bool ret = true;
-			Utils.Debug("begin GetAppInfoAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetAppInfoAsync", 1248);
+			Utils.Debug("begin GetAppInfoAsync");
 			JObject info = await this.HttpGet("info", null, null);
 			try
 			{
@@ -1427,14 +1427,14 @@ namespace NortaRio
 				ret = false;
 				this.LogWordpressError("info", info, ex);
 			}
-			Utils.Debug("end GetAppInfoAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetAppInfoAsync", 1292);
+			Utils.Debug("end GetAppInfoAsync");
 			return ret;
 		}
 
 		public async Task<JArray> GetMessageAsync()
 		{
 			JArray ret = null;
-			Utils.Debug("begin GetMessageAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetMessageAsync", 1299);
+			Utils.Debug("begin GetMessageAsync");
 			JObject response = await this.HttpGet("messages", null, null);
 			try
 			{
@@ -1450,7 +1450,7 @@ namespace NortaRio
 				ret = null;
 				this.LogWordpressError("message", response, ex);
 			}
-			Utils.Debug("end GetMessageAsync", "E:\\builds\\oo3bby_G\\1\\at2\\Projects\\dravelio\\3dsMaxManager\\NortaRio\\wordpress\\WooCommerceProvider.cs", "GetMessageAsync", 1315);
+			Utils.Debug("end GetMessageAsync");
 			return ret;
 		}
 	}
