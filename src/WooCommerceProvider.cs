@@ -40,11 +40,7 @@ namespace NortaRio
 		{
 			get
 			{
-				return Path.Combine(new string[]
-				{
-					Settings.GetString("data_path", Utils.DefaultDataPath),
-					"user.dat"
-				});
+				return Path.Combine(Settings.GetString("data_path", Utils.DefaultDataPath), "user.dat");
 			}
 		}
 
@@ -52,11 +48,7 @@ namespace NortaRio
 		{
 			get
 			{
-				return Path.Combine(new string[]
-				{
-					Settings.GetString("data_path", Utils.DefaultDataPath),
-					"global.dat"
-				});
+				return Path.Combine(Settings.GetString("data_path", Utils.DefaultDataPath), "global.dat");
 			}
 		}
 
@@ -64,11 +56,7 @@ namespace NortaRio
 		{
 			get
 			{
-				return Path.Combine(new string[]
-				{
-					Settings.GetString("data_path", Utils.DefaultDataPath),
-					"catags.dat"
-				});
+				return Path.Combine(Settings.GetString("data_path", Utils.DefaultDataPath), "catags.dat");
 			}
 		}
 
@@ -106,8 +94,7 @@ namespace NortaRio
 
 		private HttpClient InitHttpClient(HttpClient client = null, bool saveCookies = true)
 		{
-			bool flag = client != null;
-			if (flag)
+			if (client != null)
 			{
 				client.CancelPendingRequests();
 			}
@@ -121,8 +108,7 @@ namespace NortaRio
 			client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 			client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 6.3; WOW64; rv:56.0) Gecko/20100101 Firefox/56.0");
 			client.DefaultRequestHeaders.Referrer = new Uri(this.m_baseUrl);
-			bool flag2 = saveCookies;
-			if (flag2)
+			if (saveCookies)
 			{
 				// m_cc always refers to the cookie container of the latest client built with
 				// saveCookies.
@@ -136,8 +122,7 @@ namespace NortaRio
 			string str = "rest_fatal_error";
 			int num = 500;
 			string text = "No response from server";
-			bool flag = error != null;
-			if (flag)
+			if (error != null)
 			{
 				try
 				{
@@ -146,8 +131,7 @@ namespace NortaRio
 					// The status is read from the top level or from data.status, the two shapes
 					// handled here.
 					num = (error.ContainsKey("status") ? error["status"].Value<int>() : error["data"]["status"].Value<int>());
-					bool flag2 = e != null;
-					if (flag2)
+					if (e != null)
 					{
 						text = text + " (" + e.ToString() + ")";
 					}
@@ -167,24 +151,13 @@ namespace NortaRio
 			}
 			else
 			{
-				bool flag3 = e != null;
-				if (flag3)
+				if (e != null)
 				{
 					str = e.GetType().ToString();
 					text = e.Message;
 				}
 			}
-			Utils.Error(string.Concat(new object[]
-			{
-				"[",
-				method,
-				"][",
-				str,
-				"][",
-				num,
-				"]",
-				text
-			}));
+			Utils.Error("[" + method + "][" + str + "][" + num + "]" + text);
 		}
 
 		/// <summary>
@@ -194,15 +167,13 @@ namespace NortaRio
 		private async Task<JObject> HttpGet(string api, Params p = null, string fpath = null)
 		{
 			JObject ret = null;
-			bool flag = p != null;
-			if (flag)
+			if (p != null)
 			{
 				api += p.Get();
 			}
 			try
 			{
-				bool flag2 = fpath == null;
-				if (flag2)
+				if (fpath == null)
 				{
 					ret = JObject.Parse(await WooCommerceProvider.m_http.GetStringAsync(this.m_baseUrl + api));
 				}
@@ -245,13 +216,7 @@ namespace NortaRio
 		public async Task<bool> LoginAsync(string user, string pass)
 		{
 			bool ret = false;
-			bool flag = user == null || pass == null;
-			bool result2;
-			if (flag)
-			{
-				result2 = ret;
-			}
-			else
+			if (user != null && pass != null)
 			{
 				Params p = new Params();
 				p["username"] = user;
@@ -262,8 +227,7 @@ namespace NortaRio
 					// A null response or a missing field throws and is handled in the catch.
 					this.m_accessToken = new AccessToken(ret2["token"].Value<string>(), ret2["time"].Value<int>());
 					ret = this.m_accessToken.isValid();
-					bool flag2 = ret && Settings.GetBool("anonymous", false);
-					if (flag2)
+					if (ret && Settings.GetBool("anonymous", false))
 					{
 						Settings.Set("anonymous", false);
 						Settings.Save();
@@ -273,22 +237,19 @@ namespace NortaRio
 				{
 					// A server answer with code "error" clears the stored password, so the next
 					// automatic login does not reuse it.
-					bool flag3 = ret2 != null && ret2.ContainsKey("code") && ret2["code"].Value<string>() == "error";
-					if (flag3)
+					if (ret2 != null && ret2.ContainsKey("code") && ret2["code"].Value<string>() == "error")
 					{
 						Settings.Set("password", null);
 					}
 					this.LogWordpressError("logintoken", ret2, null);
 				}
-				bool flag4 = ret;
-				if (flag4)
+				if (ret)
 				{
 					ret = await this.GetUserInfoAsync();
 					Utils.Debug("AccessToken received");
 				}
-				result2 = ret;
 			}
-			return result2;
+			return ret;
 		}
 
 		/// <summary>
@@ -298,8 +259,7 @@ namespace NortaRio
 		private async Task<bool> LoginAsync(bool force = false)
 		{
 			bool ret = true;
-			bool flag = force || this.m_accessToken == null || !this.m_accessToken.isValid();
-			if (flag)
+			if (force || this.m_accessToken == null || !this.m_accessToken.isValid())
 			{
 				ret = await this.LoginAsync(Settings.GetString("username", null), Utils.Decrypt(Settings.GetString("password", null)));
 			}
@@ -310,19 +270,17 @@ namespace NortaRio
 		{
 			bool ret = false;
 			Utils.Debug("begin GetLibraryAsync");
-			bool flag = Settings.GetBool("anonymous", false);
-			if (!flag)
+			bool allowed = Settings.GetBool("anonymous", false);
+			if (!allowed)
 			{
-				flag = await this.LoginAsync(false);
+				allowed = await this.LoginAsync(false);
 			}
-			bool flag2 = flag;
-			if (flag2)
+			if (allowed)
 			{
 				JObject ret2 = await this.HttpGet("library", null, this.LibraryPath);
 				try
 				{
-					bool flag3 = ret2 != null && ret2["code"].ToString().Equals("success");
-					if (flag3)
+					if (ret2 != null && ret2["code"].ToString().Equals("success"))
 					{
 						// The file just written is read back, so memory matches the cache on disk.
 						this.m_globalLibrary = JArray.Parse(File.ReadAllText(this.LibraryPath));
@@ -353,8 +311,7 @@ namespace NortaRio
 			JObject ret2 = await this.HttpGet("user_library", p, this.UserLibraryPath);
 			try
 			{
-				bool flag2 = ret2 != null && ret2["code"].ToString().Equals("success");
-				if (flag2)
+				if (ret2 != null && ret2["code"].ToString().Equals("success"))
 				{
 					this.m_userLibrary = JArray.Parse(File.ReadAllText(this.UserLibraryPath));
 					ret = true;
@@ -376,19 +333,17 @@ namespace NortaRio
 		{
 			bool ret = false;
 			Utils.Debug("begin GetCatagsAsync");
-			bool flag = Settings.GetBool("anonymous", false);
-			if (!flag)
+			bool allowed = Settings.GetBool("anonymous", false);
+			if (!allowed)
 			{
-				flag = await this.LoginAsync(false);
+				allowed = await this.LoginAsync(false);
 			}
-			bool flag2 = flag;
-			if (flag2)
+			if (allowed)
 			{
 				JObject ret2 = await this.HttpGet("catags", null, this.CatagsPath);
 				try
 				{
-					bool flag3 = ret2 != null && ret2["code"].ToString().Equals("success");
-					if (flag3)
+					if (ret2 != null && ret2["code"].ToString().Equals("success"))
 					{
 						this.m_catags = JObject.Parse(File.ReadAllText(this.CatagsPath));
 						ret = true;
@@ -420,7 +375,7 @@ namespace NortaRio
 				Settings.Set("currency", userInfo["currency"].Value<string>());
 				// The discount is stored as compact JSON text, which UpdateCurrencyAndDiscount
 				// parses later.
-				Settings.Set("discount", userInfo["discount"].ToString(Formatting.None, new JsonConverter[0]));
+				Settings.Set("discount", userInfo["discount"].ToString(Formatting.None));
 				Settings.Save();
 			}
 			catch (Exception ex)
@@ -435,67 +390,53 @@ namespace NortaRio
 		public async Task<bool> CheckoutCart(IEnumerable<Asset> assets)
 		{
 			bool ret = false;
-			bool flag = await this.StartSession(WooCommerceProvider.m_http) != null;
-			if (flag)
+			if (await this.StartSession(WooCommerceProvider.m_http) != null)
 			{
 				List<long> batch = null;
 				List<List<long>> ids = new List<List<long>>();
-				using (IEnumerator<Asset> enumerator = assets.GetEnumerator())
+				foreach (Asset a in assets)
 				{
-					while (enumerator.MoveNext())
+					if (batch == null)
 					{
-						Asset a = enumerator.Current;
-						flag = (batch == null);
-						if (flag)
-						{
-							batch = new List<long>();
-						}
-						flag = !a.IsOwned;
-						if (flag)
-						{
-							batch.Add(a.Id);
-						}
-						// A batch is closed once it holds more than 7 ids, so each request carries
-						// at most 8. For example, 20 unowned assets go out as batches of 8, 8 and
-						// 4. Owned assets are skipped but still start a batch, so the list can end
-						// with an empty batch.
-						flag = (batch.Count > 7);
-						if (flag)
-						{
-							ids.Add(batch);
-							batch = null;
-						}
+						batch = new List<long>();
+					}
+					if (!a.IsOwned)
+					{
+						batch.Add(a.Id);
+					}
+					// A batch is closed once it holds more than 7 ids, so each request carries
+					// at most 8. For example, 20 unowned assets go out as batches of 8, 8 and
+					// 4. Owned assets are skipped but still start a batch, so the list can end
+					// with an empty batch.
+					if (batch.Count > 7)
+					{
+						ids.Add(batch);
+						batch = null;
 					}
 				}
-				flag = (batch != null);
-				if (flag)
+				if (batch != null)
 				{
 					ids.Add(batch);
 				}
 				bool isFirst = true;
-				using (List<List<long>>.Enumerator enumerator2 = ids.GetEnumerator())
+				foreach (List<long> list in ids)
 				{
-					while (enumerator2.MoveNext())
+					JArray json = JArray.FromObject(list);
+					Params p = new Params();
+					// The first request uses "add" and every later one "addnext". Posting
+					// stops at the first failed batch, and batches already posted stay in the
+					// cart.
+					p["method"] = (isFirst ? "add" : "addnext");
+					// Line breaks are replaced with spaces so the JSON array is sent as a
+					// single line.
+					p["data"] = json.ToString().Replace("\n\r", " ").Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
+					JObject ret2 = await this.HttpPost("cart", p);
+					ret = (ret2 != null && ret2["cart"] != null);
+					isFirst = false;
+					if (!ret)
 					{
-						List<long> list = enumerator2.Current;
-						JArray json = JArray.FromObject(list);
-						Params p = new Params();
-						// The first request uses "add" and every later one "addnext". Posting
-						// stops at the first failed batch, and batches already posted stay in the
-						// cart.
-						p["method"] = (isFirst ? "add" : "addnext");
-						// Line breaks are replaced with spaces so the JSON array is sent as a
-						// single line.
-						p["data"] = json.ToString().Replace("\n\r", " ").Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
-						JObject ret2 = await this.HttpPost("cart", p);
-						ret = (ret2 != null && ret2["cart"] != null);
-						isFirst = false;
-						flag = !ret;
-						if (flag)
-						{
-							this.LogWordpressError("cart", ret2, null);
-							break;
-						}
+						this.LogWordpressError("cart", ret2, null);
+						break;
 					}
 				}
 			}
@@ -511,21 +452,17 @@ namespace NortaRio
 			List<string> ret = new List<string>();
 			try
 			{
-				foreach (JToken jtoken in (IEnumerable<JToken>)product["images"])
+				foreach (JValue i in product["images"])
 				{
-					JValue i = (JValue)jtoken;
 					ret.Add(i.Value<string>());
 				}
-				bool flag = ret.Count == 0;
-				if (flag)
+				if (ret.Count == 0)
 				{
-					bool flag2 = parent == null;
-					if (flag2)
+					if (parent == null)
 					{
 						parent = this.GetProductById(product["parent"].Value<long>());
 					}
-					bool flag3 = parent != null;
-					if (flag3)
+					if (parent != null)
 					{
 						ret = this.GetImageUrlList(parent, null);
 					}
@@ -548,23 +485,19 @@ namespace NortaRio
 			string ret = null;
 			try
 			{
-				bool flag = product.ContainsKey("videolink");
-				if (flag)
+				if (product.ContainsKey("videolink"))
 				{
 					ret = product["videolink"].Value<string>();
 				}
 				// A link shorter than 3 characters counts as missing and falls back to the
 				// parent's.
-				bool flag2 = ret == null || ret.Count<char>() < 3;
-				if (flag2)
+				if (ret == null || ret.Length < 3)
 				{
-					bool flag3 = parent == null;
-					if (flag3)
+					if (parent == null)
 					{
 						parent = this.GetProductById(product["parent"].Value<long>());
 					}
-					bool flag4 = parent != null;
-					if (flag4)
+					if (parent != null)
 					{
 						ret = this.GetVideoUrl(parent, null);
 					}
@@ -575,17 +508,11 @@ namespace NortaRio
 				ret = null;
 				Utils.Error("unable to find videolink; item: " + ex.Message + " object: " + product.ToString());
 			}
-			bool flag5 = ret == null || ret.Count<char>() <= 0;
-			string result;
-			if (flag5)
+			if (ret == null || ret.Length <= 0)
 			{
-				result = null;
+				ret = null;
 			}
-			else
-			{
-				result = ret;
-			}
-			return result;
+			return ret;
 		}
 
 		private HashSet<Catag> GetCategoryList(JObject product, JObject parent = null)
@@ -593,26 +520,21 @@ namespace NortaRio
 			HashSet<Catag> ret = new HashSet<Catag>();
 			try
 			{
-				foreach (JToken jtoken in (IEnumerable<JToken>)product["cats"])
+				foreach (JValue j in product["cats"])
 				{
-					JValue j = (JValue)jtoken;
 					Catag c = null;
-					bool flag = this.Categories.TryGetValue(j.Value<long>(), out c);
-					if (flag)
+					if (this.Categories.TryGetValue(j.Value<long>(), out c))
 					{
 						ret.Add(c);
 					}
 				}
-				bool flag2 = ret.Count == 0;
-				if (flag2)
+				if (ret.Count == 0)
 				{
-					bool flag3 = parent == null;
-					if (flag3)
+					if (parent == null)
 					{
 						parent = this.GetProductById(product["parent"].Value<long>());
 					}
-					bool flag4 = parent != null;
-					if (flag4)
+					if (parent != null)
 					{
 						ret = this.GetCategoryList(parent, null);
 					}
@@ -630,26 +552,21 @@ namespace NortaRio
 			HashSet<Catag> ret = new HashSet<Catag>();
 			try
 			{
-				foreach (JToken jtoken in (IEnumerable<JToken>)product["tags"])
+				foreach (JValue j in product["tags"])
 				{
-					JValue j = (JValue)jtoken;
 					Catag t = null;
-					bool flag = this.Tags.TryGetValue(j.Value<long>(), out t);
-					if (flag)
+					if (this.Tags.TryGetValue(j.Value<long>(), out t))
 					{
 						ret.Add(t);
 					}
 				}
-				bool flag2 = ret.Count == 0;
-				if (flag2)
+				if (ret.Count == 0)
 				{
-					bool flag3 = parent == null;
-					if (flag3)
+					if (parent == null)
 					{
 						parent = this.GetProductById(product["parent"].Value<long>());
 					}
-					bool flag4 = parent != null;
-					if (flag4)
+					if (parent != null)
 					{
 						ret = this.GetTagList(parent, null);
 					}
@@ -668,8 +585,7 @@ namespace NortaRio
 			try
 			{
 				// Returns null for unknown ids, and also before the index has been built.
-				bool flag = this.m_libraryIndex.ContainsKey(id);
-				if (flag)
+				if (this.m_libraryIndex.ContainsKey(id))
 				{
 					ret = this.m_libraryIndex[id];
 				}
@@ -682,8 +598,7 @@ namespace NortaRio
 
 		private void BuildLibraryIndex()
 		{
-			bool flag = this.m_libraryIndex == null;
-			if (flag)
+			if (this.m_libraryIndex == null)
 			{
 				this.m_libraryIndex = new Dictionary<long, JObject>();
 			}
@@ -691,9 +606,8 @@ namespace NortaRio
 			{
 				this.m_libraryIndex.Clear();
 			}
-			foreach (JToken jtoken in this.m_globalLibrary)
+			foreach (JObject j in this.m_globalLibrary)
 			{
-				JObject j = (JObject)jtoken;
 				try
 				{
 					// Entries with a duplicate or missing id are skipped; for duplicates the first
@@ -708,8 +622,7 @@ namespace NortaRio
 
 		private void BuildCatagIndex()
 		{
-			bool flag = this.Categories == null;
-			if (flag)
+			if (this.Categories == null)
 			{
 				this.Categories = new Dictionary<long, Catag>();
 			}
@@ -717,31 +630,25 @@ namespace NortaRio
 			{
 				this.Categories.Clear();
 			}
-			using (IEnumerator<JToken> enumerator = this.m_catags["categories"].Value<JArray>().GetEnumerator())
+			foreach (JObject j in this.m_catags["categories"].Value<JArray>())
 			{
-				while (enumerator.MoveNext())
+				Catag c = new Catag
 				{
-					JObject j = (JObject)enumerator.Current;
-					Catag c = new Catag
-					{
-						Id = j["cat_ID"].Value<long>(),
-						ParentId = j["parent"].Value<long>(),
-						Name = j["name"].Value<string>()
-					};
-					this.Categories.Add(c.Id, c);
-				}
+					Id = j["cat_ID"].Value<long>(),
+					ParentId = j["parent"].Value<long>(),
+					Name = j["name"].Value<string>()
+				};
+				this.Categories.Add(c.Id, c);
 			}
 			foreach (KeyValuePair<long, Catag> keyValuePair in this.Categories)
 			{
-				bool flag2 = keyValuePair.Value.ParentId != 0L;
-				if (flag2)
+				if (keyValuePair.Value.ParentId != 0L)
 				{
 					// Throws if a parent id is not among the loaded categories.
 					keyValuePair.Value.Parent = this.Categories[keyValuePair.Value.ParentId];
 				}
 			}
-			bool flag3 = this.Tags == null;
-			if (flag3)
+			if (this.Tags == null)
 			{
 				this.Tags = new Dictionary<long, Catag>();
 			}
@@ -749,34 +656,28 @@ namespace NortaRio
 			{
 				this.Tags.Clear();
 			}
-			using (IEnumerator<JToken> enumerator = this.m_catags["tags"].Value<JArray>().GetEnumerator())
+			foreach (JObject j in this.m_catags["tags"].Value<JArray>())
 			{
-				while (enumerator.MoveNext())
+				Catag t = new Catag
 				{
-					JObject j = (JObject)enumerator.Current;
-					Catag t = new Catag
-					{
-						Id = j["cat_ID"].Value<long>(),
-						ParentId = j["parent"].Value<long>(),
-						Name = j["name"].Value<string>()
-					};
-					this.Tags.Add(t.Id, t);
-				}
+					Id = j["cat_ID"].Value<long>(),
+					ParentId = j["parent"].Value<long>(),
+					Name = j["name"].Value<string>()
+				};
+				this.Tags.Add(t.Id, t);
 			}
-			foreach (KeyValuePair<long, Catag> keyValuePair2 in this.Tags)
+			foreach (KeyValuePair<long, Catag> keyValuePair in this.Tags)
 			{
-				bool flag4 = keyValuePair2.Value.ParentId != 0L;
-				if (flag4)
+				if (keyValuePair.Value.ParentId != 0L)
 				{
-					keyValuePair2.Value.Parent = this.Tags[keyValuePair2.Value.ParentId];
+					keyValuePair.Value.Parent = this.Tags[keyValuePair.Value.ParentId];
 				}
 			}
 		}
 
 		public void UpdateAssets()
 		{
-			bool flag = this.m_globalLibrary == null || this.m_catags == null;
-			if (flag)
+			if (this.m_globalLibrary == null || this.m_catags == null)
 			{
 				Utils.Debug("unable to update asset-data.");
 			}
@@ -791,16 +692,9 @@ namespace NortaRio
 				{
 					try
 					{
-						bool flag2 = path.Split(new char[]
+						if (path.Split('\\').Last().StartsWith("rp_"))
 						{
-							'\\'
-						}).Last<string>().StartsWith("rp_");
-						if (flag2)
-						{
-							localAssetIds.Add(long.Parse(path.Split(new char[]
-							{
-								'_'
-							}).Last<string>()));
+							localAssetIds.Add(long.Parse(path.Split('_').Last()));
 						}
 					}
 					catch (Exception)
@@ -810,9 +704,8 @@ namespace NortaRio
 				List<Asset> tmpBundleAssets = new List<Asset>();
 				this.Assets.Clear();
 				long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-				foreach (JToken jtoken in this.m_globalLibrary)
+				foreach (JObject p in this.m_globalLibrary)
 				{
-					JObject p = (JObject)jtoken;
 					try
 					{
 						long productId = p["id"].Value<long>();
@@ -826,43 +719,33 @@ namespace NortaRio
 						string productUrl = null;
 						// Products whose parent is 0 are skipped entirely, so only products with a
 						// parent become assets.
-						bool flag3 = parentProductId == 0L;
-						if (!flag3)
+						if (parentProductId != 0L)
 						{
-							bool flag4 = this.m_userLibrary != null;
-							if (flag4)
+							if (this.m_userLibrary != null)
 							{
 								// The whole user library is scanned for every product. If several
 								// entries share the id, the values from the last one win.
-								foreach (JToken jtoken2 in this.m_userLibrary)
+								foreach (JObject l in this.m_userLibrary)
 								{
-									JObject l = (JObject)jtoken2;
 									try
 									{
-										bool flag5 = productId == l["id"].Value<long>();
-										if (flag5)
+										if (productId == l["id"].Value<long>())
 										{
 											isOwned = true;
 											oriProductId = l["ori_id"].Value<long>();
 											filename = (l.ContainsKey("filename") ? l["filename"].Value<string>() : null);
 											productUrl = l["link"].Value<string>();
 											purchaseTime = l["purchase_time"].Value<long>();
-											bool flag6 = l.ContainsKey("bundle_ids");
-											if (flag6)
+											if (l.ContainsKey("bundle_ids"))
 											{
 												string sIds = l["bundle_ids"].Value<string>();
-												bool flag7 = sIds != null && sIds.Length > 0;
-												if (flag7)
+												if (sIds != null && sIds.Length > 0)
 												{
 													// A bundle_ids string that does not parse as longs,
 													// such as "1,,2", throws into the catch below and is
 													// logged.
-													bundleIds = Array.ConvertAll<string, long>(sIds.Split(new char[]
-													{
-														','
-													}), new Converter<string, long>(long.Parse));
-													bool flag8 = bundleIds.Length != 0;
-													if (flag8)
+													bundleIds = Array.ConvertAll(sIds.Split(','), long.Parse);
+													if (bundleIds.Length != 0)
 													{
 														isBundle = true;
 													}
@@ -879,19 +762,16 @@ namespace NortaRio
 							float salePrice = -1f;
 							long saleDate = now - 1L;
 							bool result = false;
-							bool flag9 = p.ContainsKey("sale_price_dates_to");
-							if (flag9)
+							if (p.ContainsKey("sale_price_dates_to"))
 							{
 								result = long.TryParse(p["sale_price_dates_to"].Value<string>(), NumberStyles.Any, CultureInfo.InvariantCulture, out saleDate);
 							}
 							// The sale price applies when there is no end date, when the end date
 							// does not parse, or when it is still in the future. Otherwise
 							// salePrice stays -1, which here means no sale.
-							bool flag10 = !result || saleDate > now;
-							if (flag10)
+							if (!result || saleDate > now)
 							{
-								bool flag11 = !float.TryParse(p["sale_price"].Value<string>(), NumberStyles.Any, CultureInfo.InvariantCulture, out salePrice);
-								if (flag11)
+								if (!float.TryParse(p["sale_price"].Value<string>(), NumberStyles.Any, CultureInfo.InvariantCulture, out salePrice))
 								{
 									salePrice = -1f;
 								}
@@ -915,7 +795,7 @@ namespace NortaRio
 								RegularCurrencyPrices = p["regular_currency_prices"].Value<string>(),
 								SaleCurrencyPrices = p["sale_currency_prices"].Value<string>(),
 								Images = imageUrlList,
-								Image = imageUrlList.FirstOrDefault<string>(),
+								Image = imageUrlList.FirstOrDefault(),
 								Video = this.GetVideoUrl(p, parentProduct),
 								Categories = categories,
 								Tags = tags,
@@ -938,47 +818,39 @@ namespace NortaRio
 							// rigged or animated categories. A category id from settings that is
 							// missing from Categories throws KeyNotFoundException, and the catch
 							// below then drops the product.
-							bool flag12 = !asset.IsPosed && !asset.IsRigged && !asset.IsAnimated;
-							if (!flag12)
+							if (asset.IsPosed || asset.IsRigged || asset.IsAnimated)
 							{
 								this.Assets.Add(asset);
-								bool flag13 = localAssetIds.Contains(asset.Id);
-								if (flag13)
+								if (localAssetIds.Contains(asset.Id))
 								{
 									asset.IsLocal = Utils.AssetIsLocal(asset);
 								}
-								bool isOwned2 = isOwned;
-								if (isOwned2)
+								if (isOwned)
 								{
 									asset.IsLocal = Utils.AssetIsLocal(asset);
 									// An asset counted as local whose file is missing is marked
 									// for update and no longer treated as local.
-									bool flag14 = asset.IsLocal && !File.Exists(Utils.AssetFilePath(asset, null));
-									if (flag14)
+									if (asset.IsLocal && !File.Exists(Utils.AssetFilePath(asset, null)))
 									{
 										asset.NeedUpdate = true;
 										asset.IsLocal = false;
 									}
 									// In anonymous mode, a paid owned asset that is not on disk is
 									// shown as not owned.
-									bool flag15 = anonymous && !asset.IsLocal && asset.Price > 0f;
-									if (flag15)
+									if (anonymous && !asset.IsLocal && asset.Price > 0f)
 									{
 										asset.IsOwned = false;
 									}
 								}
-								bool flag16 = !asset.IsLocal && Settings.GetBool("auto_download", false);
-								if (flag16)
+								if (!asset.IsLocal && Settings.GetBool("auto_download", false))
 								{
 									ApplicationManager.MaxSceneDownloader.DownloadAsset(asset, false, null);
 								}
-								bool flag17 = asset.NeedUpdate && Settings.GetBool("auto_update", false);
-								if (flag17)
+								if (asset.NeedUpdate && Settings.GetBool("auto_update", false))
 								{
 									ApplicationManager.MaxSceneDownloader.DownloadAsset(asset, false, null);
 								}
-								bool isBundle2 = asset.IsBundle;
-								if (isBundle2)
+								if (asset.IsBundle)
 								{
 									tmpBundleAssets.Add(asset);
 								}
@@ -987,13 +859,7 @@ namespace NortaRio
 					}
 					catch (Exception ex)
 					{
-						Utils.Debug(string.Concat(new string[]
-						{
-							"unable to parse library item: ",
-							ex.Message,
-							" object: ",
-							p.ToString()
-						}));
+						Utils.Debug("unable to parse library item: " + ex.Message + " object: " + p.ToString());
 					}
 				}
 				this.UpdateBundles(tmpBundleAssets);
@@ -1003,37 +869,30 @@ namespace NortaRio
 
 		private void UpdateBundles(List<Asset> bundles)
 		{
-			bool flag = bundles.Count > 0;
-			if (flag)
+			if (bundles.Count > 0)
 			{
 				bool anonymous = Settings.GetBool("anonymous", false);
 				foreach (Asset bundle in bundles)
 				{
-					bool flag2 = bundle.IsLocal && bundle.BundleIds != null;
-					if (flag2)
+					if (bundle.IsLocal && bundle.BundleIds != null)
 					{
-						long[] bundleIds = bundle.BundleIds;
-						for (int i = 0; i < bundleIds.Length; i++)
+						foreach (long productId in bundle.BundleIds)
 						{
-							long productId = bundleIds[i];
 							// The match is on ParentId, not Id, so a bundle lists parent products, and it holds each
 							// of their variations.
 							Asset[] held = this.Assets.Where((Asset x) => x.ParentId == productId).ToArray();
-							bool flag3 = held.Length > 0;
-							if (flag3)
+							if (held.Length > 0)
 							{
 								foreach (Asset a in held)
 								{
-									bool flag4 = !a.IsOwned;
-									if (flag4)
+									if (!a.IsOwned)
 									{
 										a.IsBundleChild = true;
 										a.IsOwned = true;
 										a.Filename = Utils.GuessFilename(a);
 									}
 									a.IsLocal = Utils.AssetIsLocal(a);
-									bool flag5 = anonymous && !a.IsLocal;
-									if (flag5)
+									if (anonymous && !a.IsLocal)
 									{
 										a.IsOwned = false;
 									}
@@ -1059,10 +918,9 @@ namespace NortaRio
 				List<float[]> discountTiers = new List<float[]>();
 				List<long> excludedCategories = new List<long>();
 				List<long> excludedTags = new List<long>();
-				List<long> ecxludedProducts = new List<long>();
+				List<long> excludedProducts = new List<long>();
 				JObject discount = JObject.Parse(discountData);
-				bool flag = discount.ContainsKey("tiers");
-				if (flag)
+				if (discount.ContainsKey("tiers"))
 				{
 					// Each tier must be an array of at least two numbers; anything else throws and
 					// the rest is skipped.
@@ -1076,31 +934,25 @@ namespace NortaRio
 					}
 				}
 				Asset.Discount = discountTiers;
-				bool flag2 = discount.ContainsKey("excluded_categories");
-				if (flag2)
+				if (discount.ContainsKey("excluded_categories"))
 				{
-					foreach (JToken jtoken in (IEnumerable<JToken>)discount["excluded_categories"])
+					foreach (JToken id in discount["excluded_categories"])
 					{
-						long i = jtoken.Value<long>();
-						excludedCategories.Add(i);
+						excludedCategories.Add(id.Value<long>());
 					}
 				}
-				bool flag3 = discount.ContainsKey("excluded_tags");
-				if (flag3)
+				if (discount.ContainsKey("excluded_tags"))
 				{
-					foreach (JToken jtoken2 in (IEnumerable<JToken>)discount["excluded_tags"])
+					foreach (JToken id in discount["excluded_tags"])
 					{
-						long j = jtoken2.Value<long>();
-						excludedTags.Add(j);
+						excludedTags.Add(id.Value<long>());
 					}
 				}
-				bool flag4 = discount.ContainsKey("excluded_products");
-				if (flag4)
+				if (discount.ContainsKey("excluded_products"))
 				{
-					foreach (JToken jtoken3 in (IEnumerable<JToken>)discount["excluded_products"])
+					foreach (JToken id in discount["excluded_products"])
 					{
-						long k = jtoken3.Value<long>();
-						ecxludedProducts.Add(k);
+						excludedProducts.Add(id.Value<long>());
 					}
 				}
 				foreach (Asset item in this.Assets)
@@ -1108,8 +960,7 @@ namespace NortaRio
 					item.allowQuantityDiscount = true;
 					// The quantity discount is blocked if the id, parent id, original id, any
 					// category or any tag appears in an exclusion list.
-					bool flag5 = ecxludedProducts.Contains(item.Id) || ecxludedProducts.Contains(item.ParentId) || ecxludedProducts.Contains(item.OriId) || excludedCategories.Any((long e) => item.Categories.Any((Catag c) => c.Id == e)) || excludedTags.Any((long e) => item.Tags.Any((Catag t) => t.Id == e));
-					if (flag5)
+					if (excludedProducts.Contains(item.Id) || excludedProducts.Contains(item.ParentId) || excludedProducts.Contains(item.OriId) || excludedCategories.Any((long e) => item.Categories.Any((Catag c) => c.Id == e)) || excludedTags.Any((long e) => item.Tags.Any((Catag t) => t.Id == e)))
 					{
 						item.allowQuantityDiscount = false;
 					}
@@ -1124,14 +975,11 @@ namespace NortaRio
 		public async Task<bool> LoadCacheAsync(bool force = false)
 		{
 			bool ret = true;
-			bool flag;
 			try
 			{
-				// The non-short-circuit | still means the file is reread only when nothing is
-				// loaded or force is set. A read or parse failure falls back to downloading from
-				// the server.
-				flag = (this.m_globalLibrary == null | force);
-				if (flag)
+				// The file is reread only when nothing is loaded or force is set. A read or parse
+				// failure falls back to downloading from the server.
+				if (this.m_globalLibrary == null || force)
 				{
 					this.m_globalLibrary = JArray.Parse(File.ReadAllText(this.LibraryPath));
 				}
@@ -1144,8 +992,7 @@ namespace NortaRio
 			}
 			try
 			{
-				flag = (this.m_userLibrary == null | force);
-				if (flag)
+				if (this.m_userLibrary == null || force)
 				{
 					this.m_userLibrary = JArray.Parse(File.ReadAllText(this.UserLibraryPath));
 				}
@@ -1156,8 +1003,7 @@ namespace NortaRio
 			}
 			try
 			{
-				flag = (this.m_catags == null | force);
-				if (flag)
+				if (this.m_catags == null || force)
 				{
 					this.m_catags = JObject.Parse(File.ReadAllText(this.CatagsPath));
 				}
@@ -1176,23 +1022,20 @@ namespace NortaRio
 			{
 				ret &= await this.GetUserLibraryAsync();
 			}
-			long now = DateTime.Now.Ticks / 10000000L;
+			long now = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
 			long timestamp = Settings.GetLong("lastupdate", 0L);
 			// Times are in whole seconds, taken from local-time ticks divided by 10,000,000. 43200
 			// seconds is 12 hours, so a last update 50,000 seconds ago triggers a full refresh,
 			// and one 3,600 seconds ago only reloads the cache files.
-			bool flag = force || now - timestamp > 43200L;
-			if (flag)
+			if (force || now - timestamp > 43200L)
 			{
 				// skipLibrary is honoured only when a library is already in memory.
-				bool flag2 = !skipLibrary || this.m_globalLibrary == null;
-				if (flag2)
+				if (!skipLibrary || this.m_globalLibrary == null)
 				{
 					ret &= await this.GetLibraryAsync();
 				}
 				ret &= await this.GetCatagsAsync();
-				flag2 = Settings.GetBool("anonymous", false);
-				if (flag2)
+				if (Settings.GetBool("anonymous", false))
 				{
 					try
 					{
@@ -1207,8 +1050,7 @@ namespace NortaRio
 				{
 					// When forceUserLibrary is set, the user library was already fetched at the
 					// start, so it is not fetched twice.
-					flag2 = !forceUserLibrary;
-					if (flag2)
+					if (!forceUserLibrary)
 					{
 						ret &= await this.GetUserLibraryAsync();
 					}
@@ -1220,8 +1062,7 @@ namespace NortaRio
 			{
 				ret &= await this.LoadCacheAsync(force);
 			}
-			flag = ret;
-			if (flag)
+			if (ret)
 			{
 				// Order matters. UpdateAssets needs the library index through GetProductById and
 				// the Categories dictionary from BuildCatagIndex.
@@ -1229,8 +1070,7 @@ namespace NortaRio
 				this.BuildCatagIndex();
 				this.UpdateAssets();
 			}
-			flag = !this.m_accessToken.isValid();
-			if (flag)
+			if (!this.m_accessToken.isValid())
 			{
 				await this.LoginAsync(false);
 			}
@@ -1249,13 +1089,12 @@ namespace NortaRio
 		public async Task<bool> OpenUrl(string page, bool needLogin = true)
 		{
 			bool ret = false;
-			bool flag = !needLogin;
-			if (!flag)
+			bool allowed = !needLogin;
+			if (!allowed)
 			{
-				flag = await this.LoginAsync(false);
+				allowed = await this.LoginAsync(false);
 			}
-			bool flag2 = flag;
-			if (flag2)
+			if (allowed)
 			{
 				ret = true;
 				// The access token is placed in the url path; "none" is sent when no login is
@@ -1268,43 +1107,29 @@ namespace NortaRio
 
 		public async Task<string> GetCartUrlAsync()
 		{
-			bool flag = await this.LoginAsync(false);
-			string result;
-			if (flag)
+			if (await this.LoginAsync(false))
 			{
-				result = this.m_baseUrl + "login/cart/" + this.m_accessToken.ToString();
+				return this.m_baseUrl + "login/cart/" + this.m_accessToken.ToString();
 			}
-			else
-			{
-				result = null;
-			}
-			return result;
+			return null;
 		}
 
 		public async Task<string> GetCheckoutUrlAsync()
 		{
-			bool flag = await this.LoginAsync(false);
-			string result;
-			if (flag)
+			if (await this.LoginAsync(false))
 			{
-				result = this.m_baseUrl + "login/checkout/" + this.m_accessToken.ToString();
+				return this.m_baseUrl + "login/checkout/" + this.m_accessToken.ToString();
 			}
-			else
-			{
-				result = null;
-			}
-			return result;
+			return null;
 		}
 
 		public async Task<HttpClient> StartSession(HttpClient client)
 		{
-			bool flag = client == null;
-			if (flag)
+			if (client == null)
 			{
 				client = this.InitHttpClient(null, true);
 			}
-			bool flag2 = await this.LoginAsync(false);
-			if (flag2)
+			if (await this.LoginAsync(false))
 			{
 				JObject session2 = null;
 				try
@@ -1313,8 +1138,7 @@ namespace NortaRio
 					session2 = JObject.Parse(await client.GetStringAsync(this.m_baseUrl + "login" + p.Get()));
 					// A session counts as started only when the server answers login: true.
 					// Otherwise null is returned.
-					flag2 = !session2["login"].Value<bool>();
-					if (flag2)
+					if (!session2["login"].Value<bool>())
 					{
 						Utils.Error("unable to start wordpress session.");
 						client = null;
@@ -1332,14 +1156,13 @@ namespace NortaRio
 		public async Task<CookieContainer> GetSessionCookieContainer()
 		{
 			CookieContainer ret = null;
-			bool flag = this.m_cc != null;
-			if (flag)
+			bool allowed = this.m_cc != null;
+			if (allowed)
 			{
 				// Returns null when no cookie container exists yet or when login fails.
-				flag = await this.LoginAsync(false);
+				allowed = await this.LoginAsync(false);
 			}
-			bool flag2 = flag;
-			if (flag2)
+			if (allowed)
 			{
 				ret = this.m_cc;
 			}
@@ -1355,15 +1178,13 @@ namespace NortaRio
 		public async Task<bool> IncrementDownloadCounter(long id)
 		{
 			bool ret = false;
-			bool flag = await this.LoginAsync(false);
-			if (flag)
+			if (await this.LoginAsync(false))
 			{
 				Params p = new Params(this.m_accessToken);
 				JObject response = await this.HttpGet("download/" + id.ToString(), p, null);
 				try
 				{
-					bool flag2 = response != null && response["code"].ToString().Equals("success");
-					if (flag2)
+					if (response != null && response["code"].ToString().Equals("success"))
 					{
 						ret = true;
 					}
@@ -1419,7 +1240,7 @@ namespace NortaRio
 				Settings.Set("version_name", info["version_name"].Value<string>());
 				Settings.Set("download_url", info["download_url"].Value<string>());
 				Settings.Set("changelog_url", info["changelog_url"].Value<string>());
-				Settings.Set("discount", info["discount"].ToString(Formatting.None, new JsonConverter[0]));
+				Settings.Set("discount", info["discount"].ToString(Formatting.None));
 				Settings.Save();
 			}
 			catch (Exception ex)
@@ -1439,8 +1260,7 @@ namespace NortaRio
 			try
 			{
 				// A null response throws here and is logged, returning null.
-				bool flag = response.ContainsKey("messages");
-				if (flag)
+				if (response.ContainsKey("messages"))
 				{
 					ret = (JArray)response["messages"];
 				}
