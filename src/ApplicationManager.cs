@@ -774,22 +774,22 @@ namespace NortaRio
                 try
                 {
                     string tmp = msg.ContainsKey("type") ? msg["type"].Value<string>() : null;
-                    Messages.MessageData.MessageType L_type = tmp == null ? Messages.MessageData.MessageType.Invalid
+                    Messages.MessageData.MessageType type = tmp == null ? Messages.MessageData.MessageType.Invalid
                         : (Messages.MessageData.MessageType)Enum.Parse(typeof(Messages.MessageData.MessageType), tmp, true);
                     tmp = msg.ContainsKey("hidable_reset") ? msg["hidable_reset"].Value<string>() : null;
-                    Messages.MessageData.HidableRestType L_hrs = tmp == null ? Messages.MessageData.HidableRestType.Never
+                    Messages.MessageData.HidableRestType hidableReset = tmp == null ? Messages.MessageData.HidableRestType.Never
                         : (Messages.MessageData.HidableRestType)Enum.Parse(typeof(Messages.MessageData.HidableRestType), tmp, true);
                     md = new Messages.MessageData()
                     {
                         Id = msg.ContainsKey("id") ? msg["id"].Value<string>() : null,
-                        Type = L_type,
+                        Type = type,
                         Position = msg.ContainsKey("index") ? msg["index"].Value<int>() : 9999,
                         Height = msg.ContainsKey("height") ? msg["height"].Value<int>() : 40,
                         Color = msg.ContainsKey("color") ? msg["color"].Value<string>() : null,
                         Url = msg.ContainsKey("url") ? msg["url"].Value<string>() : null,
                         UrlText = msg.ContainsKey("urltext") ? msg["urltext"].Value<string>() : null,
                         Hidable = (msg.ContainsKey("hidable") ? msg["hidable"].Value<int>() : 1) == 1,
-                        HidableReset = L_hrs,
+                        HidableReset = hidableReset,
                         HidableColor = msg.ContainsKey("hidablecolor") ? msg["hidablecolor"].Value<string>() : null,
                         Text = msg.ContainsKey("text") ? msg["text"].Value<string>() : null,
                         TextColor = msg.ContainsKey("textcolor") ? msg["textcolor"].Value<string>() : null

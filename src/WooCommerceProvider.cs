@@ -119,18 +119,18 @@ namespace NortaRio
 
 		private void LogWordpressError(string method, JObject error, Exception e = null)
 		{
-			string str = "rest_fatal_error";
-			int num = 500;
+			string code = "rest_fatal_error";
+			int status = 500;
 			string text = "No response from server";
 			if (error != null)
 			{
 				try
 				{
-					str = error["code"].Value<string>();
+					code = error["code"].Value<string>();
 					text = error["message"].Value<string>();
 					// The status is read from the top level or from data.status, the two shapes
 					// handled here.
-					num = (error.ContainsKey("status") ? error["status"].Value<int>() : error["data"]["status"].Value<int>());
+					status = (error.ContainsKey("status") ? error["status"].Value<int>() : error["data"]["status"].Value<int>());
 					if (e != null)
 					{
 						text = text + " (" + e.ToString() + ")";
@@ -141,8 +141,8 @@ namespace NortaRio
 					try
 					{
 						text = error.ToString();
-						str = "rest_unknown_error";
-						num = 500;
+						code = "rest_unknown_error";
+						status = 500;
 					}
 					catch (Exception)
 					{
@@ -153,11 +153,11 @@ namespace NortaRio
 			{
 				if (e != null)
 				{
-					str = e.GetType().ToString();
+					code = e.GetType().ToString();
 					text = e.Message;
 				}
 			}
-			Utils.Error("[" + method + "][" + str + "][" + num + "]" + text);
+			Utils.Error("[" + method + "][" + code + "][" + status + "]" + text);
 		}
 
 		/// <summary>
@@ -221,11 +221,11 @@ namespace NortaRio
 				Params p = new Params();
 				p["username"] = user;
 				p["password"] = pass;
-				JObject ret2 = await HttpPost("logintoken", p);
+				JObject response = await HttpPost("logintoken", p);
 				try
 				{
 					// A null response or a missing field throws and is handled in the catch.
-					this.m_accessToken = new AccessToken(ret2["token"].Value<string>(), ret2["time"].Value<int>());
+					this.m_accessToken = new AccessToken(response["token"].Value<string>(), response["time"].Value<int>());
 					ret = this.m_accessToken.isValid();
 					if (ret && Settings.GetBool("anonymous", false))
 					{
@@ -237,11 +237,11 @@ namespace NortaRio
 				{
 					// A server answer with code "error" clears the stored password, so the next
 					// automatic login does not reuse it.
-					if (ret2 != null && ret2.ContainsKey("code") && ret2["code"].Value<string>() == "error")
+					if (response != null && response.ContainsKey("code") && response["code"].Value<string>() == "error")
 					{
 						Settings.Set("password", null);
 					}
-					this.LogWordpressError("logintoken", ret2, null);
+					this.LogWordpressError("logintoken", response, null);
 				}
 				if (ret)
 				{
@@ -277,10 +277,10 @@ namespace NortaRio
 			}
 			if (allowed)
 			{
-				JObject ret2 = await this.HttpGet("library", null, this.LibraryPath);
+				JObject response = await this.HttpGet("library", null, this.LibraryPath);
 				try
 				{
-					if (ret2 != null && ret2["code"].ToString().Equals("success"))
+					if (response != null && response["code"].ToString().Equals("success"))
 					{
 						// The file just written is read back, so memory matches the cache on disk.
 						this.m_globalLibrary = JArray.Parse(File.ReadAllText(this.LibraryPath));
@@ -294,7 +294,7 @@ namespace NortaRio
 				}
 				catch (Exception ex)
 				{
-					this.LogWordpressError("library", ret2, ex);
+					this.LogWordpressError("library", response, ex);
 				}
 			}
 			return ret;
@@ -308,10 +308,10 @@ namespace NortaRio
 			// present.
 			await this.LoginAsync(false);
 			Params p = new Params(this.m_accessToken);
-			JObject ret2 = await this.HttpGet("user_library", p, this.UserLibraryPath);
+			JObject response = await this.HttpGet("user_library", p, this.UserLibraryPath);
 			try
 			{
-				if (ret2 != null && ret2["code"].ToString().Equals("success"))
+				if (response != null && response["code"].ToString().Equals("success"))
 				{
 					this.m_userLibrary = JArray.Parse(File.ReadAllText(this.UserLibraryPath));
 					ret = true;
@@ -324,7 +324,7 @@ namespace NortaRio
 			}
 			catch (Exception ex)
 			{
-				this.LogWordpressError("user_library", ret2, ex);
+				this.LogWordpressError("user_library", response, ex);
 			}
 			return ret;
 		}
@@ -340,10 +340,10 @@ namespace NortaRio
 			}
 			if (allowed)
 			{
-				JObject ret2 = await this.HttpGet("catags", null, this.CatagsPath);
+				JObject response = await this.HttpGet("catags", null, this.CatagsPath);
 				try
 				{
-					if (ret2 != null && ret2["code"].ToString().Equals("success"))
+					if (response != null && response["code"].ToString().Equals("success"))
 					{
 						this.m_catags = JObject.Parse(File.ReadAllText(this.CatagsPath));
 						ret = true;
@@ -356,7 +356,7 @@ namespace NortaRio
 				}
 				catch (Exception ex)
 				{
-					this.LogWordpressError("catags", ret2, ex);
+					this.LogWordpressError("catags", response, ex);
 				}
 			}
 			return ret;
@@ -430,12 +430,12 @@ namespace NortaRio
 					// Line breaks are replaced with spaces so the JSON array is sent as a
 					// single line.
 					p["data"] = json.ToString().Replace("\n\r", " ").Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
-					JObject ret2 = await this.HttpPost("cart", p);
-					ret = (ret2 != null && ret2["cart"] != null);
+					JObject response = await this.HttpPost("cart", p);
+					ret = (response != null && response["cart"] != null);
 					isFirst = false;
 					if (!ret)
 					{
-						this.LogWordpressError("cart", ret2, null);
+						this.LogWordpressError("cart", response, null);
 						break;
 					}
 				}
@@ -1131,14 +1131,14 @@ namespace NortaRio
 			}
 			if (await this.LoginAsync(false))
 			{
-				JObject session2 = null;
+				JObject session = null;
 				try
 				{
 					Params p = new Params(this.m_accessToken);
-					session2 = JObject.Parse(await client.GetStringAsync(this.m_baseUrl + "login" + p.Get()));
+					session = JObject.Parse(await client.GetStringAsync(this.m_baseUrl + "login" + p.Get()));
 					// A session counts as started only when the server answers login: true.
 					// Otherwise null is returned.
-					if (!session2["login"].Value<bool>())
+					if (!session["login"].Value<bool>())
 					{
 						Utils.Error("unable to start wordpress session.");
 						client = null;
@@ -1146,7 +1146,7 @@ namespace NortaRio
 				}
 				catch (Exception ex)
 				{
-					this.LogWordpressError("login", session2, ex);
+					this.LogWordpressError("login", session, ex);
 					client = null;
 				}
 			}
